@@ -120,7 +120,9 @@ namespace TaleWorlds.TwoDimension
         private string _text = "";
         private TextHorizontalAlignment _horizontalAlignment;
         private bool _canBreakWords = true;
+#pragma warning disable 169 // only the mod reads and writes it
         private bool _resizeTextOnOverflow;
+#pragma warning restore 169
 
         public int Width = 24;
         public readonly List<string> Lines = new List<string>();
