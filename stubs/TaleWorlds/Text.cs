@@ -56,6 +56,7 @@ namespace TaleWorlds.TwoDimension
 
     public class TextOutput
     {
+        private static readonly char[] WordEnds = { ' ', '\n' };
         private readonly List<TextLineOutput> _lines = new List<TextLineOutput>();
 
         public int LineCount { get { return _lines.Count; } }
@@ -82,9 +83,14 @@ namespace TaleWorlds.TwoDimension
                     else Add(line, TextToken.TokenType.EmptyCharacter, c);
                     continue;
                 }
-                bool wordStart = i == 0 || text[i - 1] == ' ' || text[i - 1] == '\n';
-                int end = text.IndexOfAny(new[] { ' ', '\n' }, i), length = (end < 0 ? text.Length : end) - i, used = line._tokens.Count;
-                if ((wordStart && used > 0 && used + length > width && (length <= width || !canBreakWords)) || (canBreakWords && used >= width))
+                int used = line._tokens.Count, length = 0;
+                if (used > 0 && (i == 0 || text[i - 1] == ' ' || text[i - 1] == '\n'))
+                {
+                    // A word starts here; its length decides whether it moves to the next line.
+                    int end = text.IndexOfAny(WordEnds, i);
+                    length = (end < 0 ? text.Length : end) - i;
+                }
+                if ((length > 0 && used + length > width && (length <= width || !canBreakWords)) || (canBreakWords && used >= width))
                     line = output.AddLine();
                 Add(line, c == '\u00A0' ? TextToken.TokenType.NonBreakingSpace : TextToken.TokenType.Character, c);
             }
