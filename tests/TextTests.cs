@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Linq;
-using System.Reflection;
 using CysaLix.Bannerlord;
 using HarmonyLib;
 using TaleWorlds.GauntletUI;
@@ -93,9 +92,7 @@ namespace CysaLix.Tests
         [Fact]
         public void ArabicWordsAreKeptWholeAndTheFlagsSetBack()
         {
-            Text text = new Text { Width = 3 };
-            text.Value = "بتثج";
-            text.UpdateMesh();
+            Text text = Laid("بتثج", 3);
             Assert.Single(text.Lines);
             Assert.Equal((true, false), ((bool)AccessTools.Field(typeof(Text), "_canBreakWords").GetValue(text), (bool)AccessTools.Field(typeof(Text), "_resizeTextOnOverflow").GetValue(text)));
             RichText rich = Laid(new RichText(), "بتثج", 3);

@@ -155,9 +155,8 @@ namespace CysaLix.Bannerlord
                     if (l.StartsWith("#") || !l.Contains("=")) continue;
                     string k = l.Substring(0, l.IndexOf('=')).Trim().ToLowerInvariant();
                     string v = l.Substring(l.IndexOf('=') + 1).Trim();
-                    float g;
                     // A gamma that doesn't parse keeps the value before it.
-                    if (k == "gamma") { if (float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out g)) c.Gamma = g; }
+                    if (k == "gamma") { if (float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float g)) c.Gamma = g; }
                     else if (k == "alignright") c.AlignRight = v == "1" || v.ToLowerInvariant() == "true";
                     else if (k == "reorder") c.Reorder = v == "1" || v.ToLowerInvariant() == "true";
                 }
