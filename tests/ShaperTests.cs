@@ -36,6 +36,8 @@ namespace CysaLix.Tests
         public void NumbersAndLatinRunsKeepTheirOrder()
         {
             Assert.Equal(new[] { 2, 3, 4, 5, 1, 0 }, ArabicShaper.VisualOrder("ب 3.5%".ToCharArray()));
+            Assert.Equal(new[] { 2, 3, 4, 1, 0 }, ArabicShaper.VisualOrder("ب ١٫٥".ToCharArray()));
+            Assert.Equal(new[] { 2, 3, 1, 0 }, ArabicShaper.VisualOrder("ب ۱۲".ToCharArray()));
             Assert.Equal(new[] { 6, 5, 2, 3, 4, 1, 0 }, ArabicShaper.VisualOrder("ب a b ب".ToCharArray()));
             Assert.Empty(ArabicShaper.VisualOrder(new char[0]));
         }

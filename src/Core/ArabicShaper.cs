@@ -119,16 +119,16 @@ namespace CysaLix.Core
         }
 
         /// <summary>
-        /// Arabic-Indic digits are left-to-right so numbers keep their digit order. Four Arabic
-        /// punctuation marks are neutral and take their side from neighbours, and the rest of the
-        /// Arabic ranges are right-to-left. Outside Arabic, letters and digits of any script are
-        /// left-to-right and everything else is neutral.
+        /// Arabic-Indic digits, standard and extended, are left-to-right so numbers keep their digit
+        /// order. Four Arabic punctuation marks are neutral and take their side from neighbours, and
+        /// the rest of the Arabic ranges are right-to-left. Outside Arabic, letters and digits of any
+        /// script are left-to-right and everything else is neutral.
         /// </summary>
         public static Dir Classify(char c)
         {
             if (IsArabicAny(c))
             {
-                if (c >= '\u0660' && c <= '\u0669') return Dir.L;
+                if ((c >= '\u0660' && c <= '\u0669') || (c >= '\u06F0' && c <= '\u06F9')) return Dir.L;
                 if (c == '\u060C' || c == '\u061B' || c == '\u061F' || c == '\u066A') return Dir.N;
                 return Dir.R;
             }
@@ -291,7 +291,7 @@ namespace CysaLix.Core
 
         private static bool IsDigit(char c)
         {
-            return (c >= '0' && c <= '9') || (c >= '\u0660' && c <= '\u0669');
+            return (c >= '0' && c <= '9') || (c >= '\u0660' && c <= '\u0669') || (c >= '\u06F0' && c <= '\u06F9');
         }
 
         // Visual position -> logical index for a right-to-left line; runs of
@@ -304,9 +304,10 @@ namespace CysaLix.Core
             for (int i = 0; i < n; i++) raw[i] = chars[i] == '\0' ? Dir.N : Classify(chars[i]);
             for (int i = 0; i < n; i++)
             {
-                // A neutral joiner touching a digit on either side becomes left-to-right, so '10%'
-                // or '3.5' forms one left-to-right run instead of being split.
-                if (raw[i] != Dir.N || !IsNumberJoiner(chars[i])) continue;
+                // A joiner touching a digit on either side becomes left-to-right, so '10%' or '3.5',
+                // also with the Arabic separators U+066B and U+066C, forms one left-to-right run
+                // instead of being split.
+                if (!IsNumberJoiner(chars[i])) continue;
                 bool before = i > 0 && IsDigit(chars[i - 1]);
                 bool after = i + 1 < n && IsDigit(chars[i + 1]);
                 if (before || after) raw[i] = Dir.L;
