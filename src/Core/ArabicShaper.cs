@@ -128,7 +128,7 @@ namespace CysaLix.Core
         {
             if (IsArabicAny(c))
             {
-                if ((c >= '\u0660' && c <= '\u0669') || (c >= '\u06F0' && c <= '\u06F9')) return Dir.L;
+                if (IsDigit(c)) return Dir.L;
                 if (c == '\u060C' || c == '\u061B' || c == '\u061F' || c == '\u066A') return Dir.N;
                 return Dir.R;
             }
