@@ -34,7 +34,7 @@ namespace CysaLix.Bannerlord
         public const string ModuleId = "CysaLix";
         /// <summary>
         /// This is the sprite category EnsureFontsLoaded looks up; LoadTexturePatch matches the
-        /// same text inside texture names, written out separately there.
+        /// same text inside texture names.
         /// </summary>
         internal const string FontCategory = "arpc_fonts";
         /// <summary>
@@ -110,7 +110,7 @@ namespace CysaLix.Bannerlord
                 SpriteData sd = UIResourceManager.SpriteData;
                 if (sd != null && sd.SpriteCategories.TryGetValue(FontCategory, out cat))
                 {
-                    cat.Load((ITwoDimensionResourceContext)UIResourceManager.ResourceContext, UIResourceManager.ResourceDepot);
+                    cat.Load(UIResourceManager.ResourceContext, UIResourceManager.ResourceDepot);
                     _categoryLoaded = true;
                     Log.W("font sprite category loaded, sheets: " + cat.SpriteSheets.Count);
                 }
@@ -195,7 +195,7 @@ namespace CysaLix.Bannerlord
         {
             // Returning true lets the game's own loader run. Only names containing the font
             // category, matched without case, are taken over.
-            if (name == null || name.IndexOf("arpc_fonts", StringComparison.OrdinalIgnoreCase) < 0) return true;
+            if (name == null || name.IndexOf(SubModule.FontCategory, StringComparison.OrdinalIgnoreCase) < 0) return true;
             try
             {
                 string[] seg = name.Split('\\');
@@ -351,7 +351,7 @@ namespace CysaLix.Bannerlord
     [HarmonyPatch(typeof(Text), "RecalculateTextMesh")]
     internal static class TextMeshPatch
     {
-        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> i) { return Rtl.InsertHook(i); }
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) { return Rtl.InsertHook(instructions); }
         private static readonly FieldInfo AlignF = AccessTools.Field(typeof(Text), "_horizontalAlignment");
         private static readonly FieldInfo TextF = AccessTools.Field(typeof(Text), "_text");
 
@@ -382,7 +382,7 @@ namespace CysaLix.Bannerlord
     [HarmonyPatch(typeof(RichText), "PositionTokensInTextOutput")]
     internal static class RichTextPositionPatch
     {
-        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> i) { return Rtl.InsertHook(i); }
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) { return Rtl.InsertHook(instructions); }
         private static readonly FieldInfo AlignF = AccessTools.Field(typeof(RichText), "_horizontalAlignment");
         private static readonly FieldInfo TextF = AccessTools.Field(typeof(RichText), "_text");
 
@@ -423,8 +423,7 @@ namespace CysaLix.Bannerlord
             // The word-breaking and resize flags are saved as a pair before word breaking is
             // turned off. Postfix writes both back, and does nothing when the text held no Arabic.
             __state = null;
-            string t = TextF.GetValue(__instance) as string;
-            if (!ArabicShaper.HasArabic(t)) return;
+            if (!ArabicShaper.HasArabic(TextF.GetValue(__instance) as string)) return;
             __state = new[] { (bool)BreakF.GetValue(__instance), (bool)ResizeF.GetValue(__instance) };
             BreakF.SetValue(__instance, false);
         }
