@@ -47,9 +47,9 @@ namespace CysaLix.Tests
             try
             {
                 path.SetValue(null, null);
-                Log.W("before");
+                Log.Write("before");
                 Log.Init(file);
-                Log.W("event");
+                Log.Write("event");
                 string[] lines = File.ReadAllLines(file);
                 Assert.Equal(2, lines.Length);
                 Assert.True(DateTime.TryParse(lines[0], out _));

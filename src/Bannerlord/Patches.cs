@@ -65,7 +65,7 @@ namespace CysaLix.Bannerlord {
                     valueLabel.HorizontalAlignment = HorizontalAlignment.Center;
             } catch (Exception ex) {
                 // Errors are logged and not rethrown.
-                Log.W("tooltip rtl error: " + ex.Message);
+                Log.Write("tooltip rtl error: " + ex.Message);
             }
         }
     }

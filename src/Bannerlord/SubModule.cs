@@ -58,21 +58,21 @@ namespace CysaLix.Bannerlord
                 // assembly is at <module>/bin/Win64_Shipping_Client/*.dll
                 ModulePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(SubModule).Assembly.Location), "..", ".."));
                 // Config and log are set up before patching so the patches see the user's settings
-                // from their first call. Log.W calls made before Log.Init write nothing.
+                // from their first call. Log.Write calls made before Log.Init write nothing.
                 Cfg = Config.Load(Path.Combine(ModulePath, "CysaLix.ini"));
                 Log.Init(Path.Combine(ModulePath, "CysaLix.log"));
-                Log.W("CysaLix loading, module path " + ModulePath);
+                Log.Write("CysaLix loading, module path " + ModulePath);
                 // Applies every [HarmonyPatch] class in this assembly. If this throws, the font
                 // load below is skipped and the error is logged.
                 new Harmony("com.cysalix.bannerlord").PatchAll(typeof(SubModule).Assembly);
-                Log.W("patches applied");
+                Log.Write("patches applied");
                 // The sprite data may not know the category this early, in which case the call
                 // only logs and OnBeforeInitialModuleScreenSetAsRoot retries.
                 EnsureFontsLoaded();
             }
             catch (Exception e)
             {
-                Log.W("load error: " + e);
+                Log.Write("load error: " + e);
             }
         }
 
@@ -94,7 +94,7 @@ namespace CysaLix.Bannerlord
             }
             catch (Exception e)
             {
-                Log.W("message error: " + e);
+                Log.Write("message error: " + e);
             }
         }
 
@@ -112,16 +112,16 @@ namespace CysaLix.Bannerlord
                 {
                     cat.Load(UIResourceManager.ResourceContext, UIResourceManager.ResourceDepot);
                     _categoryLoaded = true;
-                    Log.W("font sprite category loaded, sheets: " + cat.SpriteSheets.Count);
+                    Log.Write("font sprite category loaded, sheets: " + cat.SpriteSheets.Count);
                 }
                 else
                 {
-                    Log.W("font sprite category not found yet");
+                    Log.Write("font sprite category not found yet");
                 }
             }
             catch (Exception e)
             {
-                Log.W("font load error: " + e);
+                Log.Write("font load error: " + e);
             }
         }
     }
@@ -170,11 +170,11 @@ namespace CysaLix.Bannerlord
     {
         private static string _path;
         /// <summary>
-        /// Init truncates the file and writes the start time as its first line. W appends one line,
-        /// does nothing before Init, and both swallow I/O errors.
+        /// Init truncates the file and writes the start time as its first line. Write appends one
+        /// line, does nothing before Init, and both swallow I/O errors.
         /// </summary>
         public static void Init(string p) { _path = p; try { File.WriteAllText(p, DateTime.Now + "\n"); } catch { } }
-        public static void W(string s) { try { if (_path != null) File.AppendAllText(_path, s + "\n"); } catch { } }
+        public static void Write(string s) { try { if (_path != null) File.AppendAllText(_path, s + "\n"); } catch { } }
     }
 
     // Loads the font sprite sheets straight from the module's PNG files,
@@ -231,12 +231,12 @@ namespace CysaLix.Bannerlord
                 // The engine texture is wrapped into the TwoDimension Texture type that __result
                 // requires. Returning false skips the original loader.
                 __result = new Texture(new EngineTexture(eng));
-                Log.W("loaded sheet " + file + " " + W + "x" + H);
+                Log.Write("loaded sheet " + file + " " + W + "x" + H);
                 return false;
             }
             catch (Exception e)
             {
-                Log.W("sheet load error " + name + ": " + e);
+                Log.Write("sheet load error " + name + ": " + e);
                 // On any error the original loader runs instead, so a missing or unreadable PNG
                 // falls back to the game's behaviour.
                 return true;
@@ -340,7 +340,7 @@ namespace CysaLix.Bannerlord
                 tokens.CopyTo(snap, 0);
                 for (int i = 0; i < pre; i++) tokens[i] = snap[ord[i]];
             }
-            catch (Exception e) { Log.W("reorder error: " + e.Message); }
+            catch (Exception e) { Log.Write("reorder error: " + e.Message); }
             return line;
         }
     }
